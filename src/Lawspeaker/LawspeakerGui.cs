@@ -832,4 +832,14 @@ public static partial class LawspeakerGui
         tex.Apply();
         return tex;
     }
+
+    private static void Destroy(ref Texture2D texture)
+    {
+        // Textures belong to the engine, not the garbage collector, so each one is freed here.
+        if (texture != null)
+        {
+            UnityEngine.Object.Destroy(texture);
+        }
+        texture = null;
+    }
 }

@@ -31,6 +31,20 @@ namespace Lawspeaker
             return null;
         }
 
+        // The window's key tabs send "standard", "global" or "player"; anything else, empty
+        // included, is a plugin entry.
+        public static bool IsKeyStore(string store)
+        {
+            return IsWorldKey(store) || store == "player";
+        }
+
+        // Standard and global keys belong to the world and are shared; player keys stay on the
+        // character.
+        public static bool IsWorldKey(string store)
+        {
+            return store == "standard" || store == "global";
+        }
+
         // Why one change may not be applied, or null when it may.
         public static string Reject(string pluginGuid, string section, string key, string value)
         {
