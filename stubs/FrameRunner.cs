@@ -16,13 +16,14 @@ namespace Stubs
 
         // One process in one role: "menu" (no network, world or character), "host" (a listen
         // server with a world and a character) or "server" (a dedicated server: a world and no
-        // character).
+        // character). A "client" starts as in the menu; Network.Connect brings it into a world.
         public FrameRunner(string role)
         {
             Role = role;
+            Network.Close();
             Chainloader.PluginInfos.Clear();
             Menu.Visible = Console.Visible = InventoryGui.Visible = TextInput.Visible = false;
-            bool inWorld = role != "menu";
+            bool inWorld = role == "host" || role == "server";
             ZNet.instance = inWorld ? new ZNet(true, role == "server") : null;
             ZRoutedRpc.instance = inWorld ? new ZRoutedRpc(NewUid()) : null;
             ZoneSystem.instance = inWorld ? new ZoneSystem() : null;
@@ -44,6 +45,7 @@ namespace Stubs
         public void Frame()
         {
             Input.BeginFrame();
+            Network.Poll();
             foreach (BaseUnityPlugin plugin in m_plugins) plugin.Send("Update");
             GameCamera.UpdateMouseCapture();
             GUI.BeginFrame();
@@ -55,6 +57,7 @@ namespace Stubs
         {
             foreach (BaseUnityPlugin plugin in m_plugins) plugin.Send("OnDestroy");
             m_plugins.Clear();
+            Network.Close();
         }
     }
 }

@@ -1,5 +1,6 @@
 // The host's part: loads the plug-ins, runs the frames and takes one command a line.
-//   dotnet run --project examples/Host -- --root DIR --role menu|host|server
+//   dotnet run --project examples/Host -- --root DIR --role menu|host|server [--port N]
+//   dotnet run --project examples/Host -- --root DIR --role client --connect 127.0.0.1:N --id NAME
 // Commands: press KEY, screen, click N, type N TEXT, quit.
 using System;
 using System.Collections.Concurrent;
@@ -13,14 +14,22 @@ using UnityEngine;
 
 string root = ".";
 string role = "host";
+int port = 2456;
+string connect = "127.0.0.1:2456";
+string id = "player";
 for (int i = 0; i + 1 < args.Length; i += 2)
 {
     if (args[i] == "--root") root = args[i + 1];
     else if (args[i] == "--role") role = args[i + 1];
+    else if (args[i] == "--port") port = int.Parse(args[i + 1]);
+    else if (args[i] == "--connect") connect = args[i + 1];
+    else if (args[i] == "--id") id = args[i + 1];
 }
 
 Paths.ConfigPath = Path.Combine(root, "BepInEx", "config");
 FrameRunner runner = new FrameRunner(role);
+if (role == "host" || role == "server") Network.Listen(port, Path.Combine(root, "adminlist.txt"));
+else if (role == "client") Network.Connect(connect, id);
 runner.Load(typeof(LawspeakerPlugin));
 string plugins = Path.Combine(root, "BepInEx", "plugins");
 if (Directory.Exists(plugins))
