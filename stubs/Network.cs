@@ -57,7 +57,8 @@ namespace Stubs
                 try
                 {
                     string[] message;
-                    while ((message = ReadOne()) != null) Network.Post(() => take(message));
+                    // Each action takes its own copy, so a second message read before the frame runs keeps the first.
+                    while ((message = ReadOne()) != null) { string[] taken = message; Network.Post(() => take(taken)); }
                 }
                 catch (IOException) { }
                 catch (ObjectDisposedException) { }
