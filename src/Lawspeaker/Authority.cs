@@ -135,8 +135,9 @@ namespace Lawspeaker
         {
             if (change == null || string.IsNullOrEmpty(change.Id)) return;
             Pending pending;
-            // Begin also works without Prepare, because it creates the entry itself.
-            if (!Waiting.TryGetValue(change.Id, out pending)) { pending = new Pending(); Waiting[change.Id] = pending; }
+            // Prepare made the entry. Without it Wait has already given up and answered, so the
+            // change is dropped rather than saved after the user was told it failed.
+            if (!Waiting.TryGetValue(change.Id, out pending)) return;
             // An empty Store means a plugin config entry.
             if (string.IsNullOrEmpty(change.Store)) change.Store = "mod";
 

@@ -177,12 +177,10 @@ namespace Lawspeaker
         {
             if (change == null || string.IsNullOrEmpty(change.Id)) return;
             Pending pending;
-            // Creates the entry when Prepare was skipped, so Finish always has a target.
+            // Prepare made the entry. Without it Wait has already given up and answered, so the
+            // change is dropped rather than saved after the user was told it failed.
             if (!Waiting.TryGetValue(change.Id, out pending))
-            {
-                pending = new Pending();
-                Waiting[change.Id] = pending;
-            }
+                return;
             bool push = change.Push;
             pending.Pushed = push;
 

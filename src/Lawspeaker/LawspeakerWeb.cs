@@ -172,9 +172,8 @@ namespace Lawspeaker
             using (StreamReader reader = new StreamReader(context.Request.InputStream,
                 context.Request.ContentEncoding))
             {
-                char[] buffer = new char[6000];
-                int n = reader.Read(buffer, 0, buffer.Length);
-                return new string(buffer, 0, Math.Max(0, n));
+                // A body can arrive in several pieces, so it is read to its end.
+                return reader.ReadToEnd();
             }
         }
 

@@ -135,12 +135,14 @@ namespace Lawspeaker.Tests
                 Assert.Contains("Speed = 7", game.Cfg(SamplePlugin.Guid));
 
                 Authority.Change shared = new Authority.Change { Id = "b", Guid = SamplePlugin.Guid, Section = "World", Key = "Speed", Value = "8", Push = true };
+                Authority.Prepare(shared.Id);
                 Authority.Begin(shared);
                 Assert.Contains("\"ok\":true,\"error\":null,\"pushed\":true", Authority.Wait("b", 100));
                 Assert.Contains("Speed = 8", game.Cfg(SamplePlugin.Guid));
                 Assert.Contains("test.sample [World] Speed = 8 (shared)", game.Log);
 
                 Authority.Change bad = new Authority.Change { Id = "c", Guid = SamplePlugin.Guid, Section = "World", Key = "Speed", Value = "80" };
+                Authority.Prepare(bad.Id);
                 Authority.Begin(bad);
                 Assert.Contains("\"ok\":false,\"error\":\"that value is outside the range this setting allows\"", Authority.Wait("c", 100));
             }

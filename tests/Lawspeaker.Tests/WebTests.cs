@@ -1,5 +1,7 @@
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -49,6 +51,19 @@ namespace Lawspeaker.Tests
                     "http://127.0.0.1:" + game.Port);
                 Assert.Contains("\"ok\":true", reply);
                 Assert.Contains("Speed = 7", game.Cfg("test.sample"));
+
+                // A change that arrives in two pieces is read whole.
+                string body = "{\"guid\":\"test.sample\",\"section\":\"Text\",\"key\":\"Greeting\",\"value\":\"in two pieces\"}";
+                using (TcpClient tcp = new TcpClient("127.0.0.1", game.Port))
+                {
+                    byte[] head = Encoding.UTF8.GetBytes("POST /apply HTTP/1.1\r\nHost: 127.0.0.1\r\nContent-Length: " + body.Length + "\r\n\r\n" + body.Substring(0, 20));
+                    byte[] rest = Encoding.UTF8.GetBytes(body.Substring(20));
+                    tcp.GetStream().Write(head, 0, head.Length);
+                    Thread.Sleep(300);
+                    tcp.GetStream().Write(rest, 0, rest.Length);
+                    while (tcp.Available == 0) game.Frame();
+                }
+                Assert.Contains("Greeting = in two pieces", game.Cfg("test.sample"));
             }
         }
 
