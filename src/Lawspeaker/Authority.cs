@@ -311,7 +311,7 @@ namespace Lawspeaker
         public static void Broadcast(Change change)
         {
             if (change == null || ZRoutedRpc.instance == null || ZNet.instance == null) return;
-            ZRoutedRpc.instance.InvokeRoutedRPC(0L, ApplyRpc, Serialize(change));
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, ApplyRpc, Serialize(change));
         }
 
         private static void ReplyTo(long target, Reply reply)

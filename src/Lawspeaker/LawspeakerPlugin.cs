@@ -152,9 +152,9 @@ namespace Lawspeaker
             // ZRoutedRpc is replaced on each new connection, so handlers are registered again
             // whenever the instance changes.
             if (rpc == null || rpc == m_rpc) return;
-            rpc.Register<string>("Lawspeaker_Push", Authority.OnPush);
-            rpc.Register<string>("Lawspeaker_Apply", Authority.OnApply);
-            rpc.Register<string>("Lawspeaker_Result", Authority.OnResult);
+            rpc.Register<string>(Authority.PushRpc, Authority.OnPush);
+            rpc.Register<string>(Authority.ApplyRpc, Authority.OnApply);
+            rpc.Register<string>(Authority.ResultRpc, Authority.OnResult);
             m_rpc = rpc;
             Log.LogInfo(PluginName + ": listening for admin pushes.");
         }
