@@ -2,9 +2,7 @@
 // lines instead of pixels. A label is its text, a horizontal group is one line, and each control
 // shows its number in draw order, e.g. "[12] Save here". A click or a text queued for control N
 // acts the next time control N is drawn; while GUI.enabled is false no control reacts.
-using System;
 using System.Collections.Generic;
-using System.Text;
 
 namespace UnityEngine
 {

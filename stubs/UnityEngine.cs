@@ -1,6 +1,5 @@
 // Stand-in for the Unity engine: the behaviour base class, objects, time, screen, maths types,
 // keyboard input and the current event. There is no renderer; see UnityEngine.IMGUI.cs.
-using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Reflection;

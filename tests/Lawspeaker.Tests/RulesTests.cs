@@ -1,5 +1,4 @@
 using System.Linq;
-using Lawspeaker;
 using Xunit;
 
 namespace Lawspeaker.Tests

@@ -9,7 +9,6 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using BepInEx;
 using BepInEx.Configuration;
-using Lawspeaker;
 using Stubs;
 using UnityEngine;
 using Xunit;

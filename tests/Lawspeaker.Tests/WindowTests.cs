@@ -1,4 +1,3 @@
-using System.IO;
 using Lawspeaker;
 using UnityEngine;
 using Xunit;
